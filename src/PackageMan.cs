@@ -252,7 +252,7 @@ namespace SolbeTec.Plugins.PackageManager
 		{
 			foreach(ImageRef iref in m_pkgIconCache.Values)
 			{
-				iref.DecRefCount();
+				iref?.DecRefCount();
 			}
 			m_pkgIconCache.Clear();
 		}
@@ -522,7 +522,7 @@ namespace SolbeTec.Plugins.PackageManager
             errorMsg = null;
             try
             {
-				success = (GMPMUtil.InviteGMPMRunUninstallProcess(package.ScopedName, InstallDir, GetPackageOptionBuildType(), GetPackageOptionTargetTriple(), GetPackageOptionPlatform(), package.PackageSource.ReleaseStage) == 0);
+				success = (GMPMUtil.InvokeGMPMRunUninstallProcess(package.ScopedName, InstallDir, GetPackageOptionBuildType(), GetPackageOptionTargetTriple(), GetPackageOptionPlatform(), package.PackageSource.ReleaseStage) == 0);
                 if(success)
                 {
                     package.InstalledVersion = null;

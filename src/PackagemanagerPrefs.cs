@@ -72,6 +72,8 @@ namespace SolbeTec.Plugins.PackageManager
 			}
 			else
 			{
+				// Fills in the default install folder; setup itself waits behind the licence check.
+				InitGMPM();
 				IDE.OnLicenseChanged.DoEveryTime(() => { InitGMPM(); });
 			}
 		}

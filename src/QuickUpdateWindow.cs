@@ -148,7 +148,7 @@ namespace SolbeTec.Plugins.PackageManager
             var result = PackageMan.InstallPackageVersion(mUpdatePackage.PackageSource, mUpdatePackage, mTargetVersion);
             // A failure reported at once finishes the window here; success waits for the
             // OnUpdatePackagesCompleted event.
-            if (result != GMPMFailReason.NoFailures)
+            if (result != GMPMFailReason.None)
             {
                 // Builds a map like the one the event sends, keyed by scoped name, so the
                 // handler's filter accepts it.
