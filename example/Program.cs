@@ -50,7 +50,7 @@ while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
     }
     catch (Exception ex)
     {
-        Console.WriteLine($"error: {ex.Message}");
+        Console.WriteLine($"error: {(ex.InnerException ?? ex).Message}");
     }
     WindowManager.OnPostInput.Throw();
 }
@@ -89,9 +89,9 @@ void TypeInto(GUIBase _gadget, string _text)
 
 void Show()
 {
-    Console.WriteLine($"windows: {windows.Windows.Count}");
+    Console.WriteLine($"windows: {windows.Windows.Count}" + (windows.Focused != null ? $", focused: {windows.Focused.Name}" : ""));
     foreach (var window in windows.Windows)
-        ShowGadget(window, window == windows.Focused ? "* " : "  ");
+        ShowGadget(window, "  ");
     Console.WriteLine($"dialogs: {MessageDialog.Shown.Count}");
     foreach (var dialog in MessageDialog.Shown)
         Console.WriteLine($"  {dialog}");
@@ -118,7 +118,7 @@ void ShowGadget(GUIBase _gadget, string _indent)
     if (_gadget is Grid grid && grid.GridRowLayout.Length > 0)
         shown += " rows: " + string.Join(", ", grid.GridRowLayout.Select(_r => _r.Mode));
     if (_gadget is Image image)
-        shown += image.Frame != null ? $" picture {image.Frame.Width}x{image.Frame.Height}" : $" style {image.StyleName}";
+        shown += image.Frame != null ? $" picture {image.Frame.Width}x{image.Frame.Height}" : image.StyleName != null ? $" style {image.StyleName}" : "";
     if (_gadget.RequestDisabled)
         shown += " (disabled)";
     if (_gadget.Deactivated)

@@ -133,11 +133,9 @@ namespace SolbeTec.GUI.Gadgets
         }
     }
 
-    [Flags]
     public enum eWindowFlags
     {
-        None = 0,
-        StayOnTop = 1,
+        StayOnTop,
     }
 
     public class Window : GUIBase

@@ -9,10 +9,7 @@ namespace CorePlugins
 {
     public interface IPlugin
     {
-        string Name { get; }
-        string FeatureFlag { get; }
         void Initialise(out List<PluginFunction> pluginCommands);
-        void Unload();
     }
 
     public class PluginFunction

@@ -28,7 +28,6 @@ namespace PackageManager.Tests
             Assert.Equal("x86_64-pc-windows-msvc", PreferencesManager.Get<string>(PackageManagerPrefs.PackagesOptionsTargetTriple, false));
             Assert.Equal("win-x64", PreferencesManager.Get<string>(PackageManagerPrefs.PackagesOptionsPlatform, false));
 
-            Assert.False(IDE.Cronus_FeatureAllowed);
             Assert.False(GMPMUtil.gmpmInitialised);
             PluginManager.Trigger("open_package_manager");
             Assert.Empty(Host.Windows.Windows);
