@@ -55,13 +55,18 @@ namespace PackageManager.Tests
         /// </summary>
         public static string Start(params PackageSource[] _sources)
         {
-            foreach (var window in Windows.Windows.ToList())
-                window.Close();
+            CloseWindows();
             MessageDialog.Shown.Clear();
             NotificationManager.Notifications.Clear();
             GMPMUtil.LoadGMPMAssembly(MacroExpansion.Expand("${gmpm_path}"));
             GMPMUtil.InitialiseGMPMWithNPM(Path.Combine(MacroExpansion.Expand("${user_directory}"), "node"), "", "", _result => Assert.True(_result.success));
             return NewInstallFolder(_sources);
+        }
+
+        public static void CloseWindows()
+        {
+            foreach (var window in Windows.Windows.ToList())
+                window.Close();
         }
 
         public static string NewInstallFolder(params PackageSource[] _sources)

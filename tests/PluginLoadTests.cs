@@ -13,8 +13,7 @@ namespace PackageManager.Tests
         [Fact]
         public void LoadingGivesTheCommandsAndPreferencesWhileTheLicenceKeepsThePackageToolShut()
         {
-            foreach (var window in Host.Windows.Windows.ToArray())
-                window.Close();
+            Host.CloseWindows();
             // As in a new process: nothing has passed the licence gate yet.
             GMPMUtil.gmpmInitialised = false;
 
