@@ -255,8 +255,9 @@ namespace SolbeTec.Plugins.PackageManager
 			PackageMan.QuerySourceInfo(psource, delegate (List<PackageInfo> _pkgList)
 			{
 				// The query completes later, possibly after the module is disposed and its gadgets
-				// destroyed, so the result is dropped in that case.
-				if (m_disposed)
+				// destroyed, or after another source was chosen, so the result is dropped in those
+				// cases.
+				if (m_disposed || psource != mCurrentSource)
 					return;
 
 				mPackagesListbox.SourceList = _pkgList;
@@ -449,6 +450,7 @@ namespace SolbeTec.Plugins.PackageManager
 				PackageMan.OnUpdatePackagesBegin.Remove(OnUpdatePackagesBegin);
 				PackageMan.OnUpdatePackagesCompleted.Remove(OnUpdatePackagesCompleted);
 				PackageMan.OnPackageSourcesUpdated.Remove(OnPackageSourcesUpdated);
+				PreferencesManager.OnChange.Remove(OnPrefsChange);
 
 				PackageMan.ClearIconCache();
 				mSourcesDialog?.Destroy();

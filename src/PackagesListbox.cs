@@ -72,7 +72,7 @@ namespace SolbeTec.Plugins.PackageManager
 
             //Default sorting here - always consistent
 			query = query
-                .OrderByDescending(_item => _item.ScopedName);
+                .OrderBy(_item => _item.ScopedName);
             return query;
         }
 

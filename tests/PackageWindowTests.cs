@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
@@ -15,16 +17,20 @@ namespace PackageManager.Tests
         [Fact]
         public void ChoosingASourceListsItsScopesPackagesAndSearchNarrowsThem()
         {
-            var dir = Host.Start(Host.Source("Both", "@pmtest-a,@pmtest-b"), Host.Source("Only A", "@pmtest-a"));
+            // A registry that takes the request and holds its answer until it is stopped.
+            var held = new TcpListener(IPAddress.Loopback, 0);
+            held.Start();
+            var dir = Host.Start(Host.Source("Both", "@pmtest-a,@pmtest-b"), Host.Source("Only A", "@pmtest-a"),
+                new PackageSource("Held", "http://127.0.0.1:" + ((IPEndPoint)held.LocalEndpoint).Port + "/", "Release", "@pmtest-a"));
             Host.Installed(dir, "@pmtest-b/beta", "1.0.0");
             var window = Host.OpenPackageManager();
 
-            Assert.Equal(new[] { "beta", "alpha" }, Host.Listed(window));
-            var alpha = Host.List(window).Children[1];
+            Assert.Equal(new[] { "alpha", "beta" }, Host.Listed(window));
+            var alpha = Host.List(window).Children[0];
             Assert.Equal("1.1.0", alpha.FindGadget<Label>("version_latest").Caption);
             Assert.True(alpha.FindGadget<Label>("version_installed").RequestDisabled);
             Assert.Equal(2, alpha.FindGadget<Image>("icon").Frame.Width);
-            var beta = Host.List(window).Children[0];
+            var beta = Host.List(window).Children[1];
             Assert.Equal("1.0.0", beta.FindGadget<Label>("version_installed").Caption);
             Assert.Null(beta.FindGadget<Image>("icon").Frame);
 
@@ -37,8 +43,20 @@ namespace PackageManager.Tests
             Assert.Empty(Host.Listed(window));
             search.Type("");
 
-            window.FindGadget<ComboBox>("source_combo").SelectionListBox.SelectListItem(1);
+            var sources = window.FindGadget<ComboBox>("source_combo").SelectionListBox;
+            sources.SelectListItem(1);
             Host.WaitFor(() => Host.Listed(window).SequenceEqual(new[] { "alpha" }));
+
+            // The first source's answer comes while the newer choice is still waiting for its own.
+            sources.SelectListItem(0);
+            sources.SelectListItem(2);
+            Host.WaitFor(() => ((PackageSource)sources.Items[0].Tag).Packages.Count == 2);
+            var settled = DateTime.Now.AddSeconds(1);
+            Host.WaitFor(() => DateTime.Now > settled);
+            Assert.Empty(Host.Listed(window));
+            Assert.NotNull(window.FindGadget("progress_spinner"));
+            held.Stop();
+            Host.WaitFor(() => window.FindGadget("progress_spinner") == null);
         }
 
         [Fact]
@@ -52,7 +70,7 @@ namespace PackageManager.Tests
             var button = window.FindGadget<Button>("btn_addupdate");
             Assert.True(details.RequestDisabled);
 
-            Host.List(window).SelectItem(1);
+            Host.List(window).SelectItem(0);
             Assert.False(details.RequestDisabled);
             Assert.Equal("alpha", window.FindGadget<Label>("package_name").Caption);
             Assert.Equal("Both", window.FindGadget<Label>("package_source").Caption);
@@ -66,7 +84,7 @@ namespace PackageManager.Tests
             versions.SelectionListBox.SelectListItem(1);
             Assert.True(button.Deactivated);
 
-            Host.List(window).SelectItem(0);
+            Host.List(window).SelectItem(1);
             Assert.Equal("beta", window.FindGadget<Label>("package_name").Caption);
             Assert.Equal(eGridLayoutMode.Absolute, window.FindGadget<Grid>("version_grid").GridRowLayout[0].Mode);
             Assert.Equal("PackageMan_Install", button.LocalisedLabel);
@@ -126,8 +144,13 @@ namespace PackageManager.Tests
             var window = Host.OpenPackageManager();
             Assert.Equal("pman_pkg_default_icon", Host.List(window).Children[0].FindGadget<Image>("icon").StyleName);
 
+            var cell = window.FindGadget("package_list_cell");
             window.Close();
             Assert.Empty(Host.Windows.Windows);
+
+            // A closed window no longer follows the install folder.
+            Host.NewInstallFolder();
+            Assert.Empty(cell.Children);
         }
 
         [Fact]
