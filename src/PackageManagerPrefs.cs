@@ -10,36 +10,36 @@ namespace SolbeTec.Plugins.PackageManager
 		/// Every preference id below starts with this prefix, so changing it changes the stored key
 		/// of each one.
 		/// </summary>
-		public const string PMPredIdPrefix = "machine.PackageMan.";
+		public const string PMPrefIdPrefix = "machine.PackageMan.";
 
 		/// <summary>
 		/// Id of the packages install path preference.
 		/// </summary>
-		public const string PackagesInstallPathId = PMPredIdPrefix + "packagesInstallPath";
+		public const string PackagesInstallPathId = PMPrefIdPrefix + "packagesInstallPath";
 		/// <summary>
 		/// Id of the packages remote preference.
 		/// </summary>
-		public const string PackagesRemoteId = PMPredIdPrefix + "packagesRemote";
+		public const string PackagesRemoteId = PMPrefIdPrefix + "packagesRemote";
 		/// <summary>
 		/// Id of the NPM Path preference.
 		/// </summary>
-		public const string NPMPathId = PMPredIdPrefix + "npmPath";
+		public const string NPMPathId = PMPrefIdPrefix + "npmPath";
 		/// <summary>
 		/// Id of the node Path preference.
 		/// </summary>
-		public const string NodePathId = PMPredIdPrefix + "nodePath";
+		public const string NodePathId = PMPrefIdPrefix + "nodePath";
 		/// <summary>
 		/// Id of the packages options Build Type preference.
 		/// </summary>
-		public const string PackagesOptionsBuildType = PMPredIdPrefix + "packagesOptionBuildTypeDebug";
+		public const string PackagesOptionsBuildType = PMPrefIdPrefix + "packagesOptionBuildTypeDebug";
 		/// <summary>
 		/// Id of the packages options target ABI preference.
 		/// </summary>
-		public const string PackagesOptionsTargetTriple = PMPredIdPrefix + "PackagesOptionsTargetTriple";
+		public const string PackagesOptionsTargetTriple = PMPrefIdPrefix + "PackagesOptionsTargetTriple";
 		/// <summary>
 		/// Id of the packages options target platform preference.
 		/// </summary>
-		public const string PackagesOptionsPlatform = PMPredIdPrefix + "PackagesOptionsTargetPlatform";
+		public const string PackagesOptionsPlatform = PMPrefIdPrefix + "PackagesOptionsTargetPlatform";
 
 		[Prefs(PackagesInstallPathId, 3, "Packages Install Directory", "packageman_packageInstallDir", ePrefType.Directory, "selectFolder")]
 		public string packagesInstallDir { get; set; } = "";
