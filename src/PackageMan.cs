@@ -28,22 +28,22 @@ namespace SolbeTec.Plugins.PackageManager
 		
         private static string GetInstallDir()
         {
-            return PreferencesManager.Get<string>("machine.PackageMan.packagesInstallPath", false);
+            return PreferencesManager.Get<string>(PackageManagerPrefs.PackagesInstallPathId, false);
         }
         
         private static string GetPackageOptionBuildType()
         {
-            return PreferencesManager.Get<string>("machine.PackageMan.packagesOptionBuildTypeDebug", false);
+            return PreferencesManager.Get<string>(PackageManagerPrefs.PackagesOptionsBuildType, false);
         }
         
         private static string GetPackageOptionTargetTriple()
         {
-			return PreferencesManager.Get<string>("machine.PackageMan.PackagesOptionsTargetTriple", false);
+			return PreferencesManager.Get<string>(PackageManagerPrefs.PackagesOptionsTargetTriple, false);
         }
 
         private static string GetPackageOptionPlatform()
         {
-			return PreferencesManager.Get<string>("machine.PackageMan.PackagesOptionsTargetPlatform", false);
+			return PreferencesManager.Get<string>(PackageManagerPrefs.PackagesOptionsPlatform, false);
         }
 
 		public static bool IsUpdating { get; private set; } = false;

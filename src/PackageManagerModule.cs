@@ -162,7 +162,7 @@ namespace SolbeTec.Plugins.PackageManager
 		{
 			// A substring match, so any changed key containing this path reloads the current
 			// source.
-			if(_changed.Any(_s=>_s.Contains("machine.PackageMan.packagesInstallPath")))
+			if(_changed.Any(_s=>_s.Contains(PackageManagerPrefs.PackagesInstallPathId)))
 			{
 				if (mCurrentSource != null)
 					SelectSource(mCurrentSource);
@@ -610,7 +610,7 @@ namespace SolbeTec.Plugins.PackageManager
 				while (mSources.Find(_s => _s.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) != null)
 					name = baseName + (++i);
 
-				string url = PreferencesManager.Get<string>("machine.PackageMan.packagesRemote", false);
+				string url = PreferencesManager.Get<string>(PackageManagerPrefs.PackagesRemoteId, false);
 				// Ignore scope/pw for now, not a feature yet in GMPM
 				var newSource = new PackageSource(name, url, "Release", null, null);
 				mSources.Add(newSource);

@@ -65,7 +65,7 @@ namespace SolbeTec.Plugins.PackageManager
             
             mCheckedForUpdates = true;
             PackageMan.Initialise();
-            PackageSource gmrt_ps = PackageMan.GetPackageSource("GMRT");
+            PackageSource gmrt_ps = PackageMan.GetPackageSource(PackageMan.kGMRT_Source);
             
             if (gmrt_ps != null)
             {
