@@ -369,7 +369,6 @@ namespace SolbeTec.Plugins.PackageManager
 
 						string description = (string)package["description"];
 						string license = (string)package["license"];
-						string build_type_name = (string)package["bobbins"];
 
 						// icon details are as follows:
 						// "gm":{
@@ -553,9 +552,7 @@ namespace SolbeTec.Plugins.PackageManager
 
 			try
 			{
-				string installDirPath = InstallDir;
-				
-				GMPMUtil.InvokeGMPMRunInstallProcessFromDictionary(versionMap, installDirPath, psource.URL, GetPackageOptionBuildType(), GetPackageOptionTargetTriple(), GetPackageOptionPlatform(), psource.ReleaseStage, 
+				GMPMUtil.InvokeGMPMRunInstallProcessFromDictionary(versionMap, InstallDir, psource.URL, GetPackageOptionBuildType(), GetPackageOptionTargetTriple(), GetPackageOptionPlatform(), psource.ReleaseStage, 
 						(GMPMResult _result) => 
 						{
 							// update packages already input into json

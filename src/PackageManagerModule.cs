@@ -68,13 +68,13 @@ namespace SolbeTec.Plugins.PackageManager
 			// close if we're already running
 			if (m_ide.Params == null || !GMPMUtil.gmpmInitialised)
 			{
-				PluginManager.ResourceEditorManager.DeactivateModule(GetType(), (IProvideIDE)this);
+				PluginManager.ResourceEditorManager.DeactivateModule(GetType(), this);
 				return;
 			}
 			else if (m_window != null)
 			{
 				_ide.WindowManager.SetFocus(m_window, true, false, false);
-				PluginManager.ResourceEditorManager.DeactivateModule(GetType(), (IProvideIDE)this);
+				PluginManager.ResourceEditorManager.DeactivateModule(GetType(), this);
 				return;
 			}
 
@@ -393,7 +393,7 @@ namespace SolbeTec.Plugins.PackageManager
 			{
 				// Clearing the static lets the next activation open a fresh window.
 				m_window = null;
-				PluginManager.ResourceEditorManager.DeactivateModule(GetType(), (IProvideIDE)this);
+				PluginManager.ResourceEditorManager.DeactivateModule(GetType(), this);
 			});
 
 			// create a loading spinner gadget
