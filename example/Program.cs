@@ -1,6 +1,6 @@
 // The start: does the IDE host's part for the package manager plug-in. It sets the macros, loads
 // the plug-in, throws the loaded events and the ide_loaded trigger, then takes commands from
-// standard input until its end or quit, throwing OnPostInput after each.
+// standard input until its end or quit, throwing OnPostInput after each, then unloads the plug-ins.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -54,6 +54,7 @@ while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
     }
     WindowManager.OnPostInput.Throw();
 }
+PluginManager.Unload();
 
 // NAME is a gadget's name, or its type for one that has none; the focused window is looked in first.
 GUIBase Find(string _name)

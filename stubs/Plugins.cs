@@ -10,6 +10,7 @@ namespace CorePlugins
     public interface IPlugin
     {
         void Initialise(out List<PluginFunction> pluginCommands);
+        void Unload();
     }
 
     public class PluginFunction
@@ -73,18 +74,33 @@ namespace CorePlugins.Attributes
         public static WindowManager WindowManager { get; } = new WindowManager();
         public static List<PluginFunction> Functions { get; } = new List<PluginFunction>();
         private static readonly List<IProvideIDE> ms_modules = new List<IProvideIDE>();
+        private static readonly List<CorePlugins.IPlugin> ms_plugins = new List<CorePlugins.IPlugin>();
 
         /// <summary>
-        /// Initialises every plug-in of the assembly; loading it again replaces the functions it gave.
+        /// Initialises every plug-in of the assembly; loading it again replaces the plug-in and the functions it gave.
         /// </summary>
         public static void Load(Assembly _assembly)
         {
             foreach (var type in _assembly.GetTypes().Where(_t => typeof(CorePlugins.IPlugin).IsAssignableFrom(_t) && !_t.IsAbstract))
             {
-                ((CorePlugins.IPlugin)Activator.CreateInstance(type)).Initialise(out var functions);
+                var plugin = (CorePlugins.IPlugin)Activator.CreateInstance(type);
+                plugin.Initialise(out var functions);
+                ms_plugins.RemoveAll(_p => _p.GetType() == type);
+                ms_plugins.Add(plugin);
                 Functions.RemoveAll(_f => functions.Any(_n => _n.Id == _f.Id));
                 Functions.AddRange(functions);
             }
+        }
+
+        /// <summary>
+        /// The IDE's shutdown: calls each plug-in's Unload, then forgets the plug-ins and their functions.
+        /// </summary>
+        public static void Unload()
+        {
+            foreach (var plugin in ms_plugins)
+                plugin.Unload();
+            ms_plugins.Clear();
+            Functions.Clear();
         }
 
         /// <summary>

@@ -11,7 +11,7 @@ namespace PackageManager.Tests
     public class PluginLoadTests
     {
         [Fact]
-        public void LoadingGivesTheCommandsAndPreferencesWhileTheLicenceKeepsThePackageToolShut()
+        public void LoadingGivesTheCommandsAndPreferencesWhileTheLicenceKeepsThePackageToolShutAndUnloadingTakesThemAway()
         {
             Host.CloseWindows();
             // As in a new process: nothing has passed the licence gate yet.
@@ -30,6 +30,16 @@ namespace PackageManager.Tests
             Assert.False(GMPMUtil.gmpmInitialised);
             PluginManager.Trigger("open_package_manager");
             Assert.Empty(Host.Windows.Windows);
+
+            PluginManager.Unload();
+            Assert.Null(PreferencesManager.Get<string>(PackageManagerPrefs.PackagesInstallPathId, false));
+            Assert.Null(PreferencesManager.Get<string>(PackageManagerPrefs.PackagesRemoteId, false));
+            Assert.Empty(PluginManager.Functions);
+
+            // The other tests share the host's state: leave the plug-in loaded.
+            PluginManager.Load(Host.Plugin);
+            Assert.Contains(PluginManager.Functions, _f => _f.Trigger == "open_package_manager");
+            Assert.Equal("http://registry.example/", PreferencesManager.Get<string>(PackageManagerPrefs.PackagesRemoteId, false));
         }
     }
 }
